@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+
+namespace LorriVel.Tests
+{
+    // Each test starts SyviVex.exe as README.md does, against the stand-ins of stubs/ that it needs.
+    public class SyviVexTests : IDisposable
+    {
+        static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
+        readonly string dir = Path.Combine(Path.GetTempPath(), "syvivex-" + Guid.NewGuid().ToString("N"));
+        readonly List<Process> stubs = new List<Process>();
+        readonly int proxyPort = FreePort();
+
+        public SyviVexTests()
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "app"));
+            StartStub("update_server.py", proxyPort, Path.Combine(dir, "www"));
+        }
+
+        public void Dispose()
+        {
+            stubs.ForEach(p => p.Kill());
+            Directory.Delete(dir, true);
+        }
+
+        string App(string name)
+        {
+            return Path.Combine(dir, "app", name);
+        }
+
+        [Fact]
+        public void Option1_DownloadsTheVersionFromTheFirstMirrorThatAnswers()
+        {
+            Publish("www.updates-b.example", "actualizaciones/SyviVex.exe.htm", new byte[] { 1 });
+            byte[] program = PublishVersion("www.updates-b.example", 7);
+
+            SyviVex(null, "1", "7", App("WProg.afs"), "localhost," + FreePort());
+
+            Assert.Equal(program, File.ReadAllBytes(App("_temp_WProg.afs")));
+        }
+
+        [Fact]
+        public void Option1_VersionThatNoMirrorHolds_LeavesNoTempFileNorZipBehind()
+        {
+            Publish("www.updates-b.example", "actualizaciones/SyviVex.exe.htm", new byte[] { 1 });
+            PublishVersion("www.updates-b.example", 7);
+            File.WriteAllText(App("_temp_WProg.afs"), "an earlier download");
+            File.WriteAllText(App("WProg_99.zip"), "an earlier download");
+
+            SyviVex("OK", "1", "99", App("WProg.afs"), "localhost," + FreePort());
+
+            Assert.False(File.Exists(App("_temp_WProg.afs")));
+            Assert.False(File.Exists(App("WProg_99.zip")));
+        }
+
+        void Publish(string host, string path, byte[] content)
+        {
+            string file = Path.Combine(dir, "www", host, path);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllBytes(file, content);
+        }
+
+        // Zips a new program of over 8000 bytes, as the update servers hold it, and returns its bytes.
+        byte[] PublishVersion(string host, int version)
+        {
+            byte[] program = new byte[20000];
+            new Random(version).NextBytes(program);
+            string zip = Path.Combine(dir, "WProg_" + version + ".zip");
+            using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+            using (Stream entry = archive.CreateEntry("_aaaa_WProgNew.afs").Open())
+            {
+                entry.Write(program, 0, program.Length);
+            }
+            Publish(host, "actualizaciones/PROGRAMAS/WProg_" + version + ".zip", File.ReadAllBytes(zip));
+            return program;
+        }
+
+        // Runs SyviVex.exe to its end; where a message box is awaited, clicks its button.
+        void SyviVex(string button, params string[] args)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("mono", Quote(Path.Combine(Root, "src", "bin", "Debug", "net48", "SyviVex.exe")) + " " + Quote(args));
+            info.UseShellExecute = false;
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.EnvironmentVariables["http_proxy"] = "http://127.0.0.1:" + proxyPort;
+            using (Process program = Process.Start(info))
+            {
+                if (button != null)
+                {
+                    Process click = Process.Start("xdotool", "search --sync --onlyvisible --name ^" + button + "$ mousemove --window %1 5 5 click 1");
+                    if (!click.WaitForExit(60000))
+                    {
+                        click.Kill();
+                    }
+                }
+                if (!program.WaitForExit(60000))
+                {
+                    program.Kill();
+                    Assert.True(false, "SyviVex.exe did not end");
+                }
+            }
+        }
+
+        void StartStub(string script, int port, string path)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("python3", Quote(Path.Combine(Root, "stubs", script), port.ToString(), path));
+            info.UseShellExecute = false;
+            stubs.Add(Process.Start(info));
+            for (int i = 0; i < 100; i++)
+            {
+                try
+                {
+                    new TcpClient("127.0.0.1", port).Close();
+                    return;
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+        }
+
+        static string Quote(params string[] words)
+        {
+            return string.Join(" ", Array.ConvertAll(words, w => "\"" + w + "\""));
+        }
+
+        static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+    }
+}
