@@ -6,6 +6,7 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using Mono.Data.Sqlite;
 using Xunit;
 
 namespace LorriVel.Tests
@@ -58,6 +59,29 @@ namespace LorriVel.Tests
 
             Assert.False(File.Exists(App("_temp_WProg.afs")));
             Assert.False(File.Exists(App("WProg_99.zip")));
+        }
+
+        [Fact]
+        public void Option1_KeepsTheVersionInSqlServer_ThenDownloadsItFromThere()
+        {
+            int sqlPort = FreePort();
+            string cache = Path.Combine(dir, "cache.db");
+            StartStub("sql_server.py", sqlPort, cache);
+            Publish("www.updates-a.example", "actualizaciones/SyviVex.exe.htm", new byte[] { 1 });
+            byte[] program = PublishVersion("www.updates-a.example", 7);
+
+            SyviVex(null, "1", "7", App("WProg.afs"), "localhost," + sqlPort);
+
+            Assert.Equal(program, Query(cache, "select Programa from ProgramasDescargados where VersionProg = 7"));
+
+            File.Delete(Path.Combine(dir, "www", "www.updates-a.example", "actualizaciones", "PROGRAMAS", "WProg_7.zip"));
+            string otherApp = Path.Combine(dir, "other");
+            Directory.CreateDirectory(otherApp);
+
+            SyviVex(null, "1", "7", Path.Combine(otherApp, "WProg.afs"), "localhost," + sqlPort);
+
+            Assert.Equal(program, File.ReadAllBytes(Path.Combine(otherApp, "_temp_WProg.afs")));
+            Assert.Equal(1L, Query(cache, "select count(*) from ProgramasDescargados"));
         }
 
         void Publish(string host, string path, byte[] content)
@@ -123,6 +147,15 @@ namespace LorriVel.Tests
                 {
                     Thread.Sleep(100);
                 }
+            }
+        }
+
+        static object Query(string file, string sql)
+        {
+            using (SqliteConnection connection = new SqliteConnection("Data Source=" + file))
+            {
+                connection.Open();
+                return new SqliteCommand(sql, connection).ExecuteScalar();
             }
         }
 
