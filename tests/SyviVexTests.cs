@@ -18,10 +18,12 @@ namespace LorriVel.Tests
         readonly string dir = Path.Combine(Path.GetTempPath(), "syvivex-" + Guid.NewGuid().ToString("N"));
         readonly List<Process> stubs = new List<Process>();
         readonly int proxyPort = FreePort();
+        readonly string cache;
 
         public SyviVexTests()
         {
             Directory.CreateDirectory(Path.Combine(dir, "app"));
+            cache = Path.Combine(dir, "cache.db");
             StartStub("update_server.py", proxyPort, Path.Combine(dir, "www"));
         }
 
@@ -39,8 +41,7 @@ namespace LorriVel.Tests
         [Fact]
         public void Option1_DownloadsTheVersionFromTheFirstMirrorThatAnswers()
         {
-            Publish("www.updates-b.example", "actualizaciones/SyviVex.exe.htm", new byte[] { 1 });
-            byte[] program = PublishVersion("www.updates-b.example", 7);
+            byte[] program = PublishMirror("www.updates-b.example", 7);
 
             SyviVex(null, "1", "7", App("WProg.afs"), "localhost," + FreePort());
 
@@ -50,8 +51,7 @@ namespace LorriVel.Tests
         [Fact]
         public void Option1_VersionThatNoMirrorHolds_LeavesNoTempFileNorZipBehind()
         {
-            Publish("www.updates-b.example", "actualizaciones/SyviVex.exe.htm", new byte[] { 1 });
-            PublishVersion("www.updates-b.example", 7);
+            PublishMirror("www.updates-b.example", 7);
             File.WriteAllText(App("_temp_WProg.afs"), "an earlier download");
             File.WriteAllText(App("WProg_99.zip"), "an earlier download");
 
@@ -64,11 +64,8 @@ namespace LorriVel.Tests
         [Fact]
         public void Option1_KeepsTheVersionInSqlServer_ThenDownloadsItFromThere()
         {
-            int sqlPort = FreePort();
-            string cache = Path.Combine(dir, "cache.db");
-            StartStub("sql_server.py", sqlPort, cache);
-            Publish("www.updates-a.example", "actualizaciones/SyviVex.exe.htm", new byte[] { 1 });
-            byte[] program = PublishVersion("www.updates-a.example", 7);
+            int sqlPort = StartSqlServer();
+            byte[] program = PublishMirror("www.updates-a.example", 7);
 
             SyviVex(null, "1", "7", App("WProg.afs"), "localhost," + sqlPort);
 
@@ -84,6 +81,33 @@ namespace LorriVel.Tests
             Assert.Equal(1L, Query(cache, "select count(*) from ProgramasDescargados"));
         }
 
+        [Fact]
+        public void Option1_WithoutServer_TakesTheServerFromConstant10OfTheProgram()
+        {
+            int sqlPort = StartSqlServer();
+            WriteConstants(App("WProg.afs"), "4", "localhost,1", "10", "localhost," + sqlPort);
+            byte[] program = PublishMirror("www.updates-a.example", 7);
+
+            SyviVex(null, "1", "7", App("WProg.afs"));
+
+            Assert.Equal(program, Query(cache, "select Programa from ProgramasDescargados where VersionProg = 7"));
+        }
+
+        [Fact]
+        public void Option2_CopiesTheConstantsIntoTheNewProgram_AndSwapsTheFiles()
+        {
+            WriteConstants(App("WProg.afs"), "4", "old four", "10", "server", "31", "0", "7", "old seven");
+            WriteConstants(App("_temp_WProg.afs"), "4", "new four", "7", "new seven", "12", "new twelve");
+            byte[] oldProgram = File.ReadAllBytes(App("WProg.afs"));
+
+            // Under Mono the Access runtime does not start, and General says so.
+            SyviVex("OK", "2", "7", App("WProg.afs"), "localhost," + FreePort());
+
+            Assert.Equal(oldProgram, File.ReadAllBytes(App("WProg.afs.old")));
+            Assert.False(File.Exists(App("_temp_WProg.afs")));
+            Assert.Equal(new[] { "10=server", "31=-1", "4=new four", "7=old seven" }, ReadConstants(App("WProg.afs")));
+        }
+
         void Publish(string host, string path, byte[] content)
         {
             string file = Path.Combine(dir, "www", host, path);
@@ -91,9 +115,10 @@ namespace LorriVel.Tests
             File.WriteAllBytes(file, content);
         }
 
-        // Zips a new program of over 8000 bytes, as the update servers hold it, and returns its bytes.
-        byte[] PublishVersion(string host, int version)
+        // A mirror that is up, holding a new program of over 8000 bytes zipped as VERSION; returns the program.
+        byte[] PublishMirror(string host, int version)
         {
+            Publish(host, "actualizaciones/SyviVex.exe.htm", new byte[] { 1 });
             byte[] program = new byte[20000];
             new Random(version).NextBytes(program);
             string zip = Path.Combine(dir, "WProg_" + version + ".zip");
@@ -150,13 +175,57 @@ namespace LorriVel.Tests
             }
         }
 
+        int StartSqlServer()
+        {
+            int port = FreePort();
+            StartStub("sql_server.py", port, cache);
+            return port;
+        }
+
+        static SqliteConnection Sqlite(string file)
+        {
+            SqliteConnection connection = new SqliteConnection("Data Source=" + file);
+            connection.Open();
+            return connection;
+        }
+
         static object Query(string file, string sql)
         {
-            using (SqliteConnection connection = new SqliteConnection("Data Source=" + file))
+            using (SqliteConnection connection = Sqlite(file))
             {
-                connection.Open();
                 return new SqliteCommand(sql, connection).ExecuteScalar();
             }
+        }
+
+        // WProg.afs and its new version are SQLite files here, holding table aConstantes.
+        static void WriteConstants(string file, params string[] pairs)
+        {
+            using (SqliteConnection connection = Sqlite(file))
+            {
+                new SqliteCommand("create table aConstantes (TipoConstante text, strConstante text)", connection).ExecuteNonQuery();
+                for (int i = 0; i < pairs.Length; i += 2)
+                {
+                    SqliteCommand insert = new SqliteCommand("insert into aConstantes values (?, ?)", connection);
+                    insert.Parameters.Add(new SqliteParameter { Value = pairs[i] });
+                    insert.Parameters.Add(new SqliteParameter { Value = pairs[i + 1] });
+                    insert.ExecuteNonQuery();
+                }
+            }
+        }
+
+        static List<string> ReadConstants(string file)
+        {
+            List<string> constants = new List<string>();
+            using (SqliteConnection connection = Sqlite(file))
+            using (SqliteDataReader reader = new SqliteCommand("select TipoConstante, strConstante from aConstantes", connection).ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    constants.Add(reader.GetString(0) + "=" + reader.GetString(1));
+                }
+            }
+            constants.Sort(StringComparer.Ordinal);
+            return constants;
         }
 
         static string Quote(params string[] words)
