@@ -60,6 +60,11 @@ namespace LorriVel
                     req.ReplaceAllWProg();
                     break;
 
+                case "3":
+                    AccessRuntime rt = new AccessRuntime(rutaProg);
+                    rt.Initiate();
+                    break;
+
             }
             
             Application.Exit();

@@ -108,6 +108,25 @@ namespace LorriVel.Tests
             Assert.Equal(new[] { "10=server", "31=-1", "4=new four", "7=old seven" }, ReadConstants(App("WProg.afs")));
         }
 
+        [Fact]
+        public void Option3_DownloadsTheRuntimePackage_AndInstallsItWhenAnsweredYes()
+        {
+            byte[] package = File.ReadAllBytes("/Microsoft Office/AccessRT2007/MSACCESS.EXE");
+            Publish("www.updates-c.example", "actualizaciones/SyviVex.exe.htm", new byte[] { 1 });
+            Publish("www.updates-c.example", "soporteInterno/recursos/ACCESS_2007_RUNTIME_SP2.exe", package);
+
+            SyviVex("Yes", "3", "0", App("WProg.afs"), "localhost," + FreePort());
+
+            string updates = App("Actualizaciones");
+            Assert.Equal(package, File.ReadAllBytes(Path.Combine(updates, "ACCESS_2007_RUNTIME_SP2.exe")));
+            Assert.Equal(new[]
+            {
+                "ACCESS_2007_RUNTIME_SP2.exe " + updates + "/ACCESS_2007_RUNTIME_SP2.exe",
+                "msiexec /q /X{90120000-001C-0C0A-0000-0000000FF1CE}",
+                "msiexec.exe /passive /i " + updates + "/ACCESS_2007_RUNTIME_SP2/AccessRT.msi",
+            }, Array.ConvertAll(File.ReadAllLines(Path.Combine(dir, "stubs.log")), line => line.Replace('\\', '/')));
+        }
+
         void Publish(string host, string path, byte[] content)
         {
             string file = Path.Combine(dir, "www", host, path);
@@ -138,6 +157,7 @@ namespace LorriVel.Tests
             info.UseShellExecute = false;
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             info.EnvironmentVariables["http_proxy"] = "http://127.0.0.1:" + proxyPort;
+            info.EnvironmentVariables["STUBS_LOG"] = Path.Combine(dir, "stubs.log");
             using (Process program = Process.Start(info))
             {
                 if (button != null)
