@@ -50,13 +50,7 @@ def plp(value):
 
 
 def result_set(description, rows):
-    columns = []
-    for i in range(len(description)):
-        values = [row[i] for row in rows]
-        if any(isinstance(v, bytes) for v in values):
-            columns.append(None)
-        else:
-            columns.append(8 if any(v is not None and abs(v) >= 2 ** 31 for v in values) else 4)
+    columns = [None if any(isinstance(row[i], bytes) for row in rows) else 4 for i in range(len(description))]
     out = b'\x81' + struct.pack('<H', len(columns))
     for (name, *_), size in zip(description, columns):
         info = b'\xa5\xff\xff' if size is None else bytes([0x26, size])
