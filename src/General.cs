@@ -120,7 +120,7 @@ namespace LorriVel
                     Trace.WriteLineIf(ts.TraceInfo, "checkConnection: El nombre del servidor esta vacio...");
                     return false;
                 }
-                sql = "Data Source=" + ServidorSql + ";User ID=wo_prog;Password=YOUR_PASSWORD;Initial Catalog=master";
+                sql = "Data Source=" + ServidorSql + ";" + Properties.Settings.Default.ConexionSql;
                 sqlCon = new SqlConnection(sql);
                 sqlCon.Open();
                 return true;
@@ -152,7 +152,7 @@ namespace LorriVel
             try
             {
 
-                sql = "Data Source=" + ServidorSql + ";User ID=wo_prog;Password=YOUR_PASSWORD;Initial Catalog=master";
+                sql = "Data Source=" + ServidorSql + ";" + Properties.Settings.Default.ConexionSql;
                 sqlCon = new SqlConnection(sql);
                 cmd = new SqlCommand();
                 cmd.Connection = sqlCon;
@@ -198,7 +198,7 @@ namespace LorriVel
                     return 0;
                 }
                 SqlCommand cmd;
-                string sql = "Data Source=" + ServidorSql + ";User ID=wo_prog;Password=YOUR_PASSWORD;Initial Catalog=master";
+                string sql = "Data Source=" + ServidorSql + ";" + Properties.Settings.Default.ConexionSql;
                 sqlCon = new SqlConnection(sql);
                 cmd = new SqlCommand();
                 Byte[] fichero = StreamToByteArray(rutaWProg);
@@ -563,7 +563,7 @@ namespace LorriVel
             {
 
                 Trace.WriteLineIf(ts.TraceInfo, "downloadWProgFromSqlServer: Iniciando la descarga desde sql server...");
-                sql = "Data Source=" + ServidorSql + ";User ID=wo_prog;Password=YOUR_PASSWORD;Initial Catalog=master";
+                sql = "Data Source=" + ServidorSql + ";" + Properties.Settings.Default.ConexionSql;
                 sqlCon = new SqlConnection(sql);
                 cmd = new SqlCommand();
                 cmd.CommandTimeout = 180;

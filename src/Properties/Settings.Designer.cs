@@ -12,5 +12,14 @@ namespace LorriVel.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.SpecialSettingAttribute(global::System.Configuration.SpecialSetting.ConnectionString)]
+        public string ConexionSql {
+            get {
+                return ((string)(this["ConexionSql"]));
+            }
+        }
     }
 }
