@@ -69,14 +69,14 @@ namespace LorriVel
                 if (IsUserAdministrator() == true)
                 {
                     DialogResult res = MessageBox.Show("Desea actualizar el runtime del programa? Esto demorará 5 minutos aproximadamente.", "LorriVel", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
-                    System.Diagnostics.Process[] process = System.Diagnostics.Process.GetProcessesByName("MSACCESS");
-
-                    foreach (System.Diagnostics.Process p in process)
-                    {
-                        p.Kill();
-                    }
                     if (res == DialogResult.Yes)
                     {
+                        System.Diagnostics.Process[] process = System.Diagnostics.Process.GetProcessesByName("MSACCESS");
+
+                        foreach (System.Diagnostics.Process p in process)
+                        {
+                            p.Kill();
+                        }
                         unzipAccessRT2007();
                     }
                 }
@@ -145,11 +145,12 @@ namespace LorriVel
             proc.StartInfo.FileName = nomArchivo;
             proc.StartInfo.Arguments = par;
             proc.Start();
-            proc.WaitForExit(5000);
+            proc.WaitForExit();
             if (!proc.HasExited)
             {
                 proc.Kill();
             }
+            proc.Close();
 
             nomArchivo = "msiexec";
             par = "/q /X{90120000-001C-0C0A-0000-0000000FF1CE}";

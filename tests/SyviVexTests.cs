@@ -111,10 +111,9 @@ namespace LorriVel.Tests
         [Fact]
         public void Option3_DownloadsTheRuntimePackage_AndInstallsItWhenAnsweredYes()
         {
-            byte[] package = File.ReadAllBytes("/Microsoft Office/AccessRT2007/MSACCESS.EXE");
-            Publish("www.updates-c.example", "actualizaciones/SyviVex.exe.htm", new byte[] { 1 });
-            Publish("www.updates-c.example", "soporteInterno/recursos/ACCESS_2007_RUNTIME_SP2.exe", package);
+            byte[] package = PublishRuntimePackage();
 
+            // The package takes longer than five seconds (STUBS_SECONDS), as a real extraction does.
             SyviVex("Yes", "3", "0", App("WProg.afs"), "localhost," + FreePort());
 
             string updates = App("Actualizaciones");
@@ -125,6 +124,36 @@ namespace LorriVel.Tests
                 "msiexec /q /X{90120000-001C-0C0A-0000-0000000FF1CE}",
                 "msiexec.exe /passive /i " + updates + "/ACCESS_2007_RUNTIME_SP2/AccessRT.msi",
             }, Array.ConvertAll(File.ReadAllLines(Path.Combine(dir, "stubs.log")), line => line.Replace('\\', '/')));
+        }
+
+        [Fact]
+        public void Option3_AnsweredNo_LeavesTheRunningProgramAlone()
+        {
+            PublishRuntimePackage();
+            string access = Path.Combine(dir, "MSACCESS");
+            File.Copy("/bin/sleep", access);
+            using (Process running = Process.Start(access, "600"))
+            {
+                try
+                {
+                    SyviVex("No", "3", "0", App("WProg.afs"), "localhost," + FreePort());
+
+                    Assert.False(running.HasExited);
+                    Assert.False(File.Exists(Path.Combine(dir, "stubs.log")));
+                }
+                finally
+                {
+                    running.Kill();
+                }
+            }
+        }
+
+        byte[] PublishRuntimePackage()
+        {
+            byte[] package = File.ReadAllBytes("/Microsoft Office/AccessRT2007/MSACCESS.EXE");
+            Publish("www.updates-c.example", "actualizaciones/SyviVex.exe.htm", new byte[] { 1 });
+            Publish("www.updates-c.example", "soporteInterno/recursos/ACCESS_2007_RUNTIME_SP2.exe", package);
+            return package;
         }
 
         void Publish(string host, string path, byte[] content)
@@ -158,6 +187,7 @@ namespace LorriVel.Tests
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             info.EnvironmentVariables["http_proxy"] = "http://127.0.0.1:" + proxyPort;
             info.EnvironmentVariables["STUBS_LOG"] = Path.Combine(dir, "stubs.log");
+            info.EnvironmentVariables["STUBS_SECONDS"] = "6";
             using (Process program = Process.Start(info))
             {
                 if (button != null)
