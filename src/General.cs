@@ -316,11 +316,14 @@ namespace LorriVel
         {
             try
             {
-                if (File.Exists(nomOldFile))
+                if (File.Exists(nomFile))
                 {
-                    File.Delete(nomOldFile);
+                    if (File.Exists(nomOldFile))
+                    {
+                        File.Delete(nomOldFile);
+                    }
+                    File.Move(nomFile, nomOldFile);
                 }
-                File.Move(nomFile, nomOldFile);
                 if (File.Exists(nomFile))
                 {
                     File.Delete(nomFile);
@@ -462,6 +465,7 @@ namespace LorriVel
                 WebRequest req;
                 req = HttpWebRequest.Create(download);
                 WebResponse response = req.GetResponse();
+                response.Close();
 
 
             }
@@ -477,6 +481,7 @@ namespace LorriVel
                 WebRequest req;
                 req = HttpWebRequest.Create(download);
                 WebResponse response = req.GetResponse();
+                response.Close();
 
 
             }
@@ -491,6 +496,7 @@ namespace LorriVel
                 WebRequest req;
                 req = HttpWebRequest.Create(download);
                 WebResponse response = req.GetResponse();
+                response.Close();
 
 
             }
@@ -581,7 +587,10 @@ namespace LorriVel
                     fileWrite = (byte[])sqlRead.GetValue(sqlRead.GetOrdinal("Programa"));
                 }
                 fileTemp = Path.GetDirectoryName(_rutaPrograma) + "\\_temp_" + Path.GetFileName(_rutaPrograma);
-                ByteArrayToFile(fileTemp, fileWrite);
+                if (ByteArrayToFile(fileTemp, fileWrite) == false)
+                {
+                    throw new IOException("downloadWProgFromSqlServer: No se pudo escribir " + fileTemp);
+                }
             }
             #region trycatch
             catch (Exception e)
@@ -594,7 +603,10 @@ namespace LorriVel
             finally
             {
                 Trace.WriteLineIf(ts.TraceInfo, "downloadWProgFromSqlServer: Finalizo la descarga del programa...");
-                sqlRead.Close();
+                if (sqlRead != null)
+                {
+                    sqlRead.Close();
+                }
                 sqlCon.Close();
 
             }
