@@ -17,8 +17,9 @@ namespace LorriVel
 
         public Form1 (string rutaProg,string version)
         {
-              dw.RutaPrograma = @"D:\WO10\WProg.afs";
-              dw.Version = "9";
+              InitializeComponent();
+              dw.RutaPrograma = rutaProg;
+              dw.Version = version;
               dw.StartDownload();
         }
 
