@@ -167,6 +167,7 @@ namespace LorriVel
             proc.Start();
             strOut = proc.StandardOutput;
             strOut.ReadToEnd();
+            proc.WaitForExit();
             if (!proc.HasExited)
             {
                 proc.Kill();
@@ -189,6 +190,7 @@ namespace LorriVel
             proc.Start();
             strOut = proc.StandardOutput;
             strOut.ReadToEnd();
+            proc.WaitForExit();
             if (!proc.HasExited)
             {
                 proc.Kill();
