@@ -2,9 +2,9 @@
 """Stand-in for SQL Server, holding LorriVel's table master..[ProgramasDescargados].
 
 It speaks the part of TDS 7.4 that Mono's SqlClient uses here: PRELOGIN
-(encryption not supported, so no TLS), LOGIN7, SQL batches and RPC calls of
-sp_executesql with int, nvarchar and varbinary parameters. Each statement,
-with its `master..` qualifier dropped, runs in SQLite; result sets go back
+(encryption not supported, so no TLS), LOGIN7 and RPC calls of sp_executesql
+with int, nvarchar and varbinary parameters. Each statement, with its
+`master..` qualifier dropped, runs in SQLite; result sets go back
 with int and varbinary(max) columns. The table is created from the schema
 that ships with the program, src/ProgramasDescargados.sql.
 Usage: sql_server.py PORT SQLITE_FILE
@@ -141,10 +141,6 @@ class Handler(socketserver.StreamRequestHandler):
                 self.send(b'\x00\x00\x0b\x00\x06\x01\x00\x11\x00\x01\xff' + bytes([15, 0, 7, 208, 0, 0]) + b'\x02')
             elif kind == 0x10:
                 self.send(self.login(data))
-            elif kind == 0x01:
-                reader = Reader(data)
-                reader.skip_all_headers()
-                self.send(self.execute(data[reader.pos:].decode('utf-16-le'), {}, 0xfd))
             elif kind == 0x03:
                 self.send(self.rpc(Reader(data)))
 
@@ -171,18 +167,18 @@ class Handler(socketserver.StreamRequestHandler):
             name = reader.take(2 * reader.unpack('B')).decode('utf-16-le')
             reader.take(1)
             params.append((name.lstrip('@'), reader.value()))
-        return self.execute(params[0][1], dict(params[2:]), 0xff) + b'\x79' + struct.pack('<i', 0) + done(0xfe, 0)
+        return self.execute(params[0][1], dict(params[2:])) + b'\x79' + struct.pack('<i', 0) + done(0xfe, 0)
 
-    def execute(self, sql, params, done_token):
+    def execute(self, sql, params):
         try:
             cursor = self.db.execute(to_sqlite(sql), params)
             if cursor.description is None:
                 self.db.commit()
-                return done(done_token, 0x10, max(cursor.rowcount, 0))
+                return done(0xff, 0x10, max(cursor.rowcount, 0))
             rows = cursor.fetchall()
-            return result_set(cursor.description, rows) + done(done_token, 0x10, len(rows))
+            return result_set(cursor.description, rows) + done(0xff, 0x10, len(rows))
         except Exception as e:
-            return error(str(e)) + done(done_token, 0x02)
+            return error(str(e)) + done(0xff, 0x02)
 
 
 if __name__ == '__main__':
